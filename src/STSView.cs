@@ -379,7 +379,15 @@ namespace InterpretingControl
 
                             if (interpreterNum == oldnum)
                                 if (FindInterpretersAt(listInterpreters, interpreterNum) == null)
+                                {
+                                    // The user has left the list, so the teardown in
+                                    // SetListeningChannel cannot find their session: end its
+                                    // monitor here.
+                                    EndMonitoring(myuob, FindSession(usr.session));
                                     SetListeningChannel(null);
+                                }
+
+                            UpdateGUI();
                         }
                     }
                 }

@@ -1,6 +1,5 @@
 using System.Drawing;
 using System.Windows.Forms;
-using STMCommon;
 using CMCCommon;
 using System.Runtime.CompilerServices;
 
@@ -65,5 +64,39 @@ namespace InterpretingControl
 		public static Color UserSelected = Color.FromArgb(179, 211, 235);
 		public static Color CallActive = Color.FromArgb(84, 234, 101);
 		public static Color SetupCall = Color.FromArgb(150, 234, 87);
+	}
+
+	public enum MainState
+	{
+		Enabled,
+		Disabled,
+		Paused
+	}
+
+	public enum Role
+	{
+		None,
+		Delegate,
+		Interpreter,
+		Observer
+	}
+
+	public enum ControlType
+	{
+		ButtonInterpreterPrev,
+		ButtonInterpreterNext,
+		Preset0,
+		Preset1,
+		Preset2,
+		Preset3,
+		ButtonRecord,
+		ButtonMute
+	}
+
+	public enum CommandType
+	{
+		Enable,
+		Disable,
+		Pause
 	}
 }
