@@ -12,7 +12,6 @@ namespace InterpretingControl.Tests
 {
     public class STSViewTests
     {
-        private const string MicMute = CMCCommon.CMCCommonDefs.CMC_AUDIO_MIC_MUTE;
         private const string SpeakerMute = CMCCommon.CMCCommonDefs.CMC_AUDIO_SPEAKER_MUTE;
 
         // Job 1

@@ -37,7 +37,7 @@ namespace STM.Objects
         object GetProperty(string name);
     }
 
-    public class StateList : Dictionary<string, object>, IStateList
+    internal class StateList : Dictionary<string, object>, IStateList
     {
         public StateList()
         {
@@ -81,7 +81,7 @@ namespace STM.Objects
         }
     }
 
-    public class Session : ISession
+    internal class Session : ISession
     {
         public Session(string id)
         {
@@ -96,7 +96,7 @@ namespace STM.Objects
         }
     }
 
-    public class ClassRoom : IClassRoom
+    internal class ClassRoom : IClassRoom
     {
         public ClassRoom(string name)
         {
