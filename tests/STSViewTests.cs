@@ -262,7 +262,7 @@ namespace InterpretingControl.Tests
             Enable(view);
 
             Click(view, "btnIntpPrev");
-            Hold(view, "btnPreset2", 1300);
+            Hold(view, "btnPreset2", 1500);
             Assert.Equal("Channel 1", Find<Button>(view, "btnPreset2").Tooltip);
             Assert.Equal("CH 01", Text(view, "lblChannelNum"));
 
@@ -288,7 +288,7 @@ namespace InterpretingControl.Tests
             Assert.Equal("Press and hold to assign", Find<Button>(view, "btnPreset3").Tooltip);
 
             Click(view, "btnIntpPrev");
-            Hold(view, "btnPreset1", 1300);
+            Hold(view, "btnPreset1", 1500);
             view.SetCommand(CommandType.Disable);
             Enable(view);
             Assert.Equal("Press and hold to assign", Find<Button>(view, "btnPreset1").Tooltip);
