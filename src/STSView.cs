@@ -476,7 +476,7 @@ namespace InterpretingControl
                     {
                         myinterpses = a_pSession;
                     }
-                    else if (a_StateOperation != STM.Enums.StateOperation.Remove)
+                    else if (a_StateOperation == STM.Enums.StateOperation.Remove)
                         myinterpses = null;
                 }
                 if (delegateSesName == null || delegateSesName == "")
@@ -1564,14 +1564,16 @@ namespace InterpretingControl
             {
                 if (e.Event == ButtonToggleControl.EventTypeButton.EventUp)
                 {
-                    SetSessionAudioPropertiesForDelegate(delegateSes.SessionId, (string)CMCCommon.CMCCommonDefs.CMC_AUDIO_MIC_MUTE, true);
+                    if (delegateSes != null)
+                        SetSessionAudioPropertiesForDelegate(delegateSes.SessionId, (string)CMCCommon.CMCCommonDefs.CMC_AUDIO_MIC_MUTE, true);
                     recording = false;
                     UpdateGUI(true);
                     UpdatePlayerRecordingState();
                 }
                 else if (e.Event == ButtonToggleControl.EventTypeButton.EventDown)
                 {
-                    SetSessionAudioPropertiesForDelegate(delegateSes.SessionId, (string)CMCCommon.CMCCommonDefs.CMC_AUDIO_MIC_MUTE, false);
+                    if (delegateSes != null)
+                        SetSessionAudioPropertiesForDelegate(delegateSes.SessionId, (string)CMCCommon.CMCCommonDefs.CMC_AUDIO_MIC_MUTE, false);
                     recording = true;
                     UpdateGUI(true);
                     UpdatePlayerRecordingState();

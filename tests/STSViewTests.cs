@@ -322,6 +322,11 @@ namespace InterpretingControl.Tests
             Assert.Equal(false, State(me, STMStates.STSInterpreterOnAir));
             Assert.True(view.Controls["picLedOff"].Visible);
             Assert.Equal(NCommon.TEventCall.StartIdle, c.Player(me));
+
+            // Once my session is removed, going on air sends it nothing
+            c.Server.RemoveSession(c.Room, mine);
+            Click(view, "btnRec");
+            Assert.Null(c.Server.FindRoute(me, mine));
         }
 
         // Job 10
@@ -409,6 +414,14 @@ namespace InterpretingControl.Tests
             c.Set(me, STMStates.STSDelegateMute, true);
             Assert.Equal(true, c.Mic(me, c.Floor));
             Assert.Equal(ButtonToggleControl.ToggleButton.ToggleState.RecordForbidden, Find<ButtonToggleControl.ToggleButton>(view, "btnRec").State);
+
+            // A delegate whose session is not there yet still goes on air
+            User late = c.Join("dora");
+            STSView lateview = c.Panel(late);
+            c.Set(late, STMStates.STSRole, Role.Delegate);
+            Enable(lateview);
+            Click(lateview, "btnRec");
+            Assert.True(lateview.Controls["picLedOn"].Visible);
         }
 
         // Job 14

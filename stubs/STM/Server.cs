@@ -45,6 +45,17 @@ namespace STM
             return session;
         }
 
+        /// <summary>
+        /// Takes the session out of the classroom and ends all audio to it.
+        /// </summary>
+        public void RemoveSession(IClassRoom classroom, ISession session)
+        {
+            classroom.SessionListInterface.Remove(session);
+            routes.RemoveAll(r => Equals(r.Target, session));
+            foreach (StateManager stm in connections.ToArray())
+                stm.Events.RaiseClassRoomSession(classroom, session, StateOperation.Remove);
+        }
+
         public void AddUser(IClassRoom classroom, IUser user)
         {
             classroom.UserListInterface.Add(user);
