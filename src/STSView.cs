@@ -1491,7 +1491,7 @@ namespace InterpretingControl
             SetMyState("name", txtName.Text);
         }
 
-        private void textBox1_TextChanged(object sender, EventArgs e)
+        private void txtLanguage_TextChanged(object sender, EventArgs e)
         {
             SetMyState("STS/InterpreterLanquage", txtLanguage.Text);
         }
@@ -1872,12 +1872,12 @@ namespace InterpretingControl
             if (myclassroom == null) return 0;
             usr = GetUserFromClassroom(myclassroom, usr);
             if (usr == null) return 0;
-            object rl = usr.StateListInterface.GetProperty("STS/InterpreterNum");
+            object num = usr.StateListInterface.GetProperty("STS/InterpreterNum");
 
-            if (rl == null)
+            if (num == null)
                 return 0;
 
-            return (int)rl;
+            return (int)num;
         }
 
         /// <summary>
@@ -2162,7 +2162,7 @@ namespace InterpretingControl
             this.txtLanguage.Size = new System.Drawing.Size(81, 20);
             this.txtLanguage.TabIndex = 11;
             this.txtLanguage.Tag = "gg";
-            this.txtLanguage.TextChanged += new System.EventHandler(this.textBox1_TextChanged);
+            this.txtLanguage.TextChanged += new System.EventHandler(this.txtLanguage_TextChanged);
             // 
             // txtName
             // 
