@@ -301,14 +301,14 @@ namespace InterpretingControl
                     // Each key hooked here is unhooked in the null branch with the same string. A
                     // key added here without its unhook keeps calling this control after the
                     // manager is replaced.
-                    istm.Events.HookProperty("STS/InterpreterNum", new STM.Events.STMUserPropertyChanged(UserInterpreterNumChanged));
-                    istm.Events.HookProperty("STS/Role", new STM.Events.STMUserPropertyChanged(UserRoleChanged));
-                    istm.Events.HookProperty("STS/Session", new STM.Events.STMUserPropertyChanged(UserSessionNameChanged));
-                    istm.Events.HookProperty("STS/InterpreterLanquage", new STM.Events.STMUserPropertyChanged(UserInterpreterLanguageChanged));
-                    istm.Events.HookProperty("STS/InterpreterSession", new STM.Events.STMUserPropertyChanged(UserInterpreterSessionChanged));
-                    istm.Events.HookProperty("STS/InterpreterUnmute", new STM.Events.STMUserPropertyChanged(UserInterpreterOverrideChanged));
-                    istm.Events.HookProperty("STS/InterpreterOnAir", new STM.Events.STMUserPropertyChanged(UserInterpreterOnAirChanged));
-                    istm.Events.HookProperty("STS/DelegateMute", new STM.Events.STMUserPropertyChanged(UserDelegateMuteChanged));
+                    istm.Events.HookProperty(STMStates.STSInterpreterNum, new STM.Events.STMUserPropertyChanged(UserInterpreterNumChanged));
+                    istm.Events.HookProperty(STMStates.STSRole, new STM.Events.STMUserPropertyChanged(UserRoleChanged));
+                    istm.Events.HookProperty(STMStates.STSSessionName, new STM.Events.STMUserPropertyChanged(UserSessionNameChanged));
+                    istm.Events.HookProperty(STMStates.STSInterpreterLanquage, new STM.Events.STMUserPropertyChanged(UserInterpreterLanguageChanged));
+                    istm.Events.HookProperty(STMStates.STSInterpreterSession, new STM.Events.STMUserPropertyChanged(UserInterpreterSessionChanged));
+                    istm.Events.HookProperty(STMStates.STSInterpreterOverrideMute, new STM.Events.STMUserPropertyChanged(UserInterpreterOverrideChanged));
+                    istm.Events.HookProperty(STMStates.STSInterpreterOnAir, new STM.Events.STMUserPropertyChanged(UserInterpreterOnAirChanged));
+                    istm.Events.HookProperty(STMStates.STSDelegateMute, new STM.Events.STMUserPropertyChanged(UserDelegateMuteChanged));
 
                     istm.Events.HookProperty("name", new STM.Events.STMUserPropertyChanged(UserNameChanged));
                     istm.Events.HookProperty("Audio/*", new STM.Events.STMUserPropertyChanged(UserAudioChanged));
@@ -322,14 +322,14 @@ namespace InterpretingControl
                     stm.Events.eventClassRoomChanged -= Events_eventClassRoomChanged;
                     stm.Events.eventClassRoomUserChanged -= Events_eventClassRoomUserChanged;
 
-                    stm.Events.UnhookProperty("STS/InterpreterNum", (Delegate)new STM.Events.STMUserPropertyChanged(UserInterpreterNumChanged));
-                    stm.Events.UnhookProperty("STS/Role", (Delegate)new STM.Events.STMUserPropertyChanged(UserRoleChanged));
-                    stm.Events.UnhookProperty("STS/Session", (Delegate)new STM.Events.STMUserPropertyChanged(UserSessionNameChanged));
-                    stm.Events.UnhookProperty("STS/InterpreterLanquage", (Delegate)new STM.Events.STMUserPropertyChanged(UserInterpreterLanguageChanged));
-                    stm.Events.UnhookProperty("STS/InterpreterSession", (Delegate)new STM.Events.STMUserPropertyChanged(UserInterpreterSessionChanged));
-                    stm.Events.UnhookProperty("STS/InterpreterUnmute", (Delegate)new STM.Events.STMUserPropertyChanged(UserInterpreterOverrideChanged));
-                    stm.Events.UnhookProperty("STS/InterpreterOnAir", (Delegate)new STM.Events.STMUserPropertyChanged(UserInterpreterOnAirChanged));
-                    stm.Events.UnhookProperty("STS/DelegateMute", (Delegate)new STM.Events.STMUserPropertyChanged(UserDelegateMuteChanged));
+                    stm.Events.UnhookProperty(STMStates.STSInterpreterNum, (Delegate)new STM.Events.STMUserPropertyChanged(UserInterpreterNumChanged));
+                    stm.Events.UnhookProperty(STMStates.STSRole, (Delegate)new STM.Events.STMUserPropertyChanged(UserRoleChanged));
+                    stm.Events.UnhookProperty(STMStates.STSSessionName, (Delegate)new STM.Events.STMUserPropertyChanged(UserSessionNameChanged));
+                    stm.Events.UnhookProperty(STMStates.STSInterpreterLanquage, (Delegate)new STM.Events.STMUserPropertyChanged(UserInterpreterLanguageChanged));
+                    stm.Events.UnhookProperty(STMStates.STSInterpreterSession, (Delegate)new STM.Events.STMUserPropertyChanged(UserInterpreterSessionChanged));
+                    stm.Events.UnhookProperty(STMStates.STSInterpreterOverrideMute, (Delegate)new STM.Events.STMUserPropertyChanged(UserInterpreterOverrideChanged));
+                    stm.Events.UnhookProperty(STMStates.STSInterpreterOnAir, (Delegate)new STM.Events.STMUserPropertyChanged(UserInterpreterOnAirChanged));
+                    stm.Events.UnhookProperty(STMStates.STSDelegateMute, (Delegate)new STM.Events.STMUserPropertyChanged(UserDelegateMuteChanged));
 
                     stm.Events.UnhookProperty("name", (Delegate)new STM.Events.STMUserPropertyChanged(UserNameChanged));
                     stm.Events.UnhookProperty("Audio/*", (Delegate)new STM.Events.STMUserPropertyChanged(UserAudioChanged));
@@ -1493,7 +1493,7 @@ namespace InterpretingControl
 
         private void txtLanguage_TextChanged(object sender, EventArgs e)
         {
-            SetMyState("STS/InterpreterLanquage", txtLanguage.Text);
+            SetMyState(STMStates.STSInterpreterLanquage, txtLanguage.Text);
         }
 
         /// <summary>
@@ -1557,7 +1557,7 @@ namespace InterpretingControl
                 {
                     btnRec.Enabled = false;
                     SetMyInterpreterSesMicMute(!recording && !micoverride);
-                    SetMyState("STS/InterpreterOnAir", recording);
+                    SetMyState(STMStates.STSInterpreterOnAir, recording);
                 }
             }
             else if (myrole == Role.Delegate)
@@ -1839,7 +1839,7 @@ namespace InterpretingControl
             if (myclassroom == null) return "";
             usr = GetUserFromClassroom(myclassroom, usr);
             if (usr == null) return "";
-            return (string)usr.StateListInterface.GetProperty("STS/InterpreterLanquage");
+            return (string)usr.StateListInterface.GetProperty(STMStates.STSInterpreterLanquage);
         }
 
         /// <summary>
@@ -1851,7 +1851,7 @@ namespace InterpretingControl
             if (myclassroom == null) return null;
             usr = GetUserFromClassroom(myclassroom, usr);
             if (usr == null) return "";
-            return (string)usr.StateListInterface.GetProperty("STS/InterpreterSession");
+            return (string)usr.StateListInterface.GetProperty(STMStates.STSInterpreterSession);
         }
 
         private Role GetParticipantRole(STM.Objects.IUser usr)
@@ -1859,7 +1859,7 @@ namespace InterpretingControl
             if (myclassroom == null) return Role.None;
             usr = GetUserFromClassroom(myclassroom, usr);
             if (usr == null) return Role.None;
-            object rl = usr.StateListInterface.GetProperty("STS/Role");
+            object rl = usr.StateListInterface.GetProperty(STMStates.STSRole);
 
             if (rl == null)
                 return Role.None;
@@ -1872,7 +1872,7 @@ namespace InterpretingControl
             if (myclassroom == null) return 0;
             usr = GetUserFromClassroom(myclassroom, usr);
             if (usr == null) return 0;
-            object num = usr.StateListInterface.GetProperty("STS/InterpreterNum");
+            object num = usr.StateListInterface.GetProperty(STMStates.STSInterpreterNum);
 
             if (num == null)
                 return 0;
@@ -2059,7 +2059,7 @@ namespace InterpretingControl
                 StopListening();
                 UpdateGUI();
                 UpdatePlayerRecordingState();
-                RemoveMyState("STS/InterpreterOnAir");
+                RemoveMyState(STMStates.STSInterpreterOnAir);
             }
             catch (Exception) { }
         }
