@@ -322,17 +322,17 @@ namespace InterpretingControl
                     stm.Events.eventClassRoomChanged -= Events_eventClassRoomChanged;
                     stm.Events.eventClassRoomUserChanged -= Events_eventClassRoomUserChanged;
 
-                    stm.Events.UnhookProperty(STMStates.STSInterpreterNum, (Delegate)new STM.Events.STMUserPropertyChanged(UserInterpreterNumChanged));
-                    stm.Events.UnhookProperty(STMStates.STSRole, (Delegate)new STM.Events.STMUserPropertyChanged(UserRoleChanged));
-                    stm.Events.UnhookProperty(STMStates.STSSessionName, (Delegate)new STM.Events.STMUserPropertyChanged(UserSessionNameChanged));
-                    stm.Events.UnhookProperty(STMStates.STSInterpreterLanquage, (Delegate)new STM.Events.STMUserPropertyChanged(UserInterpreterLanguageChanged));
-                    stm.Events.UnhookProperty(STMStates.STSInterpreterSession, (Delegate)new STM.Events.STMUserPropertyChanged(UserInterpreterSessionChanged));
-                    stm.Events.UnhookProperty(STMStates.STSInterpreterOverrideMute, (Delegate)new STM.Events.STMUserPropertyChanged(UserInterpreterOverrideChanged));
-                    stm.Events.UnhookProperty(STMStates.STSInterpreterOnAir, (Delegate)new STM.Events.STMUserPropertyChanged(UserInterpreterOnAirChanged));
-                    stm.Events.UnhookProperty(STMStates.STSDelegateMute, (Delegate)new STM.Events.STMUserPropertyChanged(UserDelegateMuteChanged));
+                    stm.Events.UnhookProperty(STMStates.STSInterpreterNum, new STM.Events.STMUserPropertyChanged(UserInterpreterNumChanged));
+                    stm.Events.UnhookProperty(STMStates.STSRole, new STM.Events.STMUserPropertyChanged(UserRoleChanged));
+                    stm.Events.UnhookProperty(STMStates.STSSessionName, new STM.Events.STMUserPropertyChanged(UserSessionNameChanged));
+                    stm.Events.UnhookProperty(STMStates.STSInterpreterLanquage, new STM.Events.STMUserPropertyChanged(UserInterpreterLanguageChanged));
+                    stm.Events.UnhookProperty(STMStates.STSInterpreterSession, new STM.Events.STMUserPropertyChanged(UserInterpreterSessionChanged));
+                    stm.Events.UnhookProperty(STMStates.STSInterpreterOverrideMute, new STM.Events.STMUserPropertyChanged(UserInterpreterOverrideChanged));
+                    stm.Events.UnhookProperty(STMStates.STSInterpreterOnAir, new STM.Events.STMUserPropertyChanged(UserInterpreterOnAirChanged));
+                    stm.Events.UnhookProperty(STMStates.STSDelegateMute, new STM.Events.STMUserPropertyChanged(UserDelegateMuteChanged));
 
-                    stm.Events.UnhookProperty("name", (Delegate)new STM.Events.STMUserPropertyChanged(UserNameChanged));
-                    stm.Events.UnhookProperty("Audio/*", (Delegate)new STM.Events.STMUserPropertyChanged(UserAudioChanged));
+                    stm.Events.UnhookProperty("name", new STM.Events.STMUserPropertyChanged(UserNameChanged));
+                    stm.Events.UnhookProperty("Audio/*", new STM.Events.STMUserPropertyChanged(UserAudioChanged));
                 }
 
                 // stm is replaced only after hooking or unhooking, so the recursive call above
@@ -470,7 +470,7 @@ namespace InterpretingControl
             try
             {
                 // If my interpreter session is updated
-                if ((myinterpsesname != null) && (a_pSession.SessionId.Equals(myinterpsesname.ToString())))
+                if ((myinterpsesname != null) && (a_pSession.SessionId.Equals(myinterpsesname)))
                 {
                     if (a_StateOperation == STM.Enums.StateOperation.Add)
                     {
@@ -1328,25 +1328,19 @@ namespace InterpretingControl
                     //Handle single Audio Reference, or Audio Reference Array
                     try
                     {
-                        try
+                        STM.Objects.IUser userTarget = (STM.Objects.IUser)states.Value;
+                        if (userTarget != null)
                         {
-                            STM.Objects.IUser userTarget = (STM.Objects.IUser)states.Value;
-                            if (userTarget != null)
+                            if (operation == STM.Enums.StateOperation.Add)
                             {
-                                if (operation == STM.Enums.StateOperation.Add)
-                                {
-                                    listListeners.Add(userTarget);
-                                }
-                                else
-                                {
-                                    listListeners.Remove(userTarget);
-                                }
-
-                                SetMyInterpreterSesMicMute(!recording && !micoverride);
+                                listListeners.Add(userTarget);
                             }
-                        }
-                        catch (InvalidCastException)
-                        {
+                            else
+                            {
+                                listListeners.Remove(userTarget);
+                            }
+
+                            SetMyInterpreterSesMicMute(!recording && !micoverride);
                         }
                     }
                     catch (InvalidCastException)
@@ -1565,7 +1559,7 @@ namespace InterpretingControl
                 if (e.Event == ButtonToggleControl.EventTypeButton.EventUp)
                 {
                     if (delegateSes != null)
-                        SetSessionAudioPropertiesForDelegate(delegateSes.SessionId, (string)CMCCommon.CMCCommonDefs.CMC_AUDIO_MIC_MUTE, true);
+                        SetSessionAudioPropertiesForDelegate(delegateSes.SessionId, CMCCommon.CMCCommonDefs.CMC_AUDIO_MIC_MUTE, true);
                     recording = false;
                     UpdateGUI(true);
                     UpdatePlayerRecordingState();
@@ -1573,7 +1567,7 @@ namespace InterpretingControl
                 else if (e.Event == ButtonToggleControl.EventTypeButton.EventDown)
                 {
                     if (delegateSes != null)
-                        SetSessionAudioPropertiesForDelegate(delegateSes.SessionId, (string)CMCCommon.CMCCommonDefs.CMC_AUDIO_MIC_MUTE, false);
+                        SetSessionAudioPropertiesForDelegate(delegateSes.SessionId, CMCCommon.CMCCommonDefs.CMC_AUDIO_MIC_MUTE, false);
                     recording = true;
                     UpdateGUI(true);
                     UpdatePlayerRecordingState();
@@ -1815,8 +1809,7 @@ namespace InterpretingControl
                 STM.Objects.IClassRoom classroom = stm.ClassRoomListInterface.GetClassRoomInterface(c.Name);
                 if (classroom != null)
                 {
-                    STM.Objects.IUser user = classroom.UserListInterface.GetUserInterface(u);
-                    return user;
+                    return classroom.UserListInterface.GetUserInterface(u);
                 }
                 return null;
             }
@@ -1918,12 +1911,12 @@ namespace InterpretingControl
         {
             STM.Objects.PropertyBag srcpb = new STM.Objects.PropertyBag();
             srcpb.SetProperty("STSHack", 1);
-            srcpb.SetProperty(CMCCommon.CMCCommonDefs.CMC_AUDIO_CONNECTION_TYPE, (string)"UNICAST");
+            srcpb.SetProperty(CMCCommon.CMCCommonDefs.CMC_AUDIO_CONNECTION_TYPE, "UNICAST");
             srcpb.SetProperty(CMCCommon.CMCCommonDefs.CMC_AUDIO_STREAM_LOOPBACK, 0);
             srcpb.SetProperty(CMCCommon.CMCCommonDefs.CMC_AUDIO_STREAM_CAPTURE_DEVICE, 1);
             STM.Objects.PropertyBag dstpb = new STM.Objects.PropertyBag();
             dstpb.SetProperty("STSHack", 1);
-            dstpb.SetProperty(CMCCommon.CMCCommonDefs.CMC_AUDIO_CONNECTION_TYPE, (string)"UNICAST");
+            dstpb.SetProperty(CMCCommon.CMCCommonDefs.CMC_AUDIO_CONNECTION_TYPE, "UNICAST");
             dstpb.SetProperty(CMCCommon.CMCCommonDefs.CMC_AUDIO_STREAM_LOOPBACK, 0);
             dstpb.SetProperty(CMCCommon.CMCCommonDefs.CMC_AUDIO_STREAM_CAPTURE_DEVICE, 1);
             dstpb.SetProperty(CMCCommon.CMCCommonDefs.CMC_AUDIO_MIC_MUTE, mutedst);
