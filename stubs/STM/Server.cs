@@ -40,8 +40,7 @@ namespace STM
         {
             Session session = new Session(sessionid);
             classroom.SessionListInterface.Add(session);
-            foreach (StateManager stm in connections.ToArray())
-                stm.Events.RaiseClassRoomSession(classroom, session, StateOperation.Add);
+            RaiseClassRoomSession(classroom, session, StateOperation.Add);
             return session;
         }
 
@@ -52,8 +51,13 @@ namespace STM
         {
             classroom.SessionListInterface.Remove(session);
             routes.RemoveAll(r => Equals(r.Target, session));
+            RaiseClassRoomSession(classroom, session, StateOperation.Remove);
+        }
+
+        private void RaiseClassRoomSession(IClassRoom classroom, ISession session, StateOperation operation)
+        {
             foreach (StateManager stm in connections.ToArray())
-                stm.Events.RaiseClassRoomSession(classroom, session, StateOperation.Remove);
+                stm.Events.RaiseClassRoomSession(classroom, session, operation);
         }
 
         public void AddUser(IClassRoom classroom, IUser user)
